@@ -60,7 +60,7 @@ namespace CruiserScrapCounter
             UltimateStyle.Row(_counters[0], _texts[0], CruiserTextHas, CruiserTextR, CruiserTextG, CruiserTextB, CruiserLineHas, CruiserLineR, CruiserLineG, CruiserLineB);
             UltimateStyle.Row(_counters[1], _texts[1], CountTextHas, CountTextR, CountTextG, CountTextB, CountLineHas, CountLineR, CountLineG, CountLineB);
             for (int i = 0; i < 2; i++)
-                _counters[i].transform.localPosition = new Vector3(_bases[i].x + Plugin.OffsetX.Value, _bases[i].y + Plugin.OffsetY.Value, _bases[i].z);
+                Util.Place(_counters[i], _bases[i], Plugin.OffsetX.Value, Plugin.OffsetY.Value);
             _shownUntil = Clock.Elapsed.TotalSeconds + Plugin.DisplayTime.Value;
             Show(true);
         }

@@ -52,6 +52,8 @@ namespace UltimateScan
             }
         }
 
+        private static Transform _home;
+
         // A copy of the game's HUD value counter under its parent, y units from it; null while
         // the HUD is not there yet.
         internal static GameObject Row(float y, out TMP_Text text, out Vector3 basePos)
@@ -60,6 +62,7 @@ namespace UltimateScan
             text = null;
             basePos = Vector3.zero;
             if (template == null) return null;
+            _home = template.transform.parent;
             GameObject row = UnityEngine.Object.Instantiate(template, template.transform.parent);
             Vector3 p = template.transform.localPosition;
             basePos = new Vector3(p.x, p.y + y, p.z);
@@ -67,6 +70,13 @@ namespace UltimateScan
             text = row.GetComponentInChildren<TextMeshProUGUI>();
             row.SetActive(false);
             return row;
+        }
+
+        // Puts a row at its base plus the offsets, on screen: it stays in place wherever it hangs.
+        internal static void Place(GameObject row, Vector3 basePos, float x, float y)
+        {
+            Vector3 home = _home == null ? Vector3.zero : _home.position;
+            row.transform.position = home + new Vector3(basePos.x + x, basePos.y + y, basePos.z);
         }
     }
 }

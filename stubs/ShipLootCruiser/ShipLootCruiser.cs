@@ -75,7 +75,7 @@ namespace ShipLootCruiser.Patches
             }
             _text.text = Template.Replace("{value}", _value.ToString()).Replace("{count}", _count.ToString());
             UltimateStyle.Row(_totalCounter, _text, ShipTextHas, ShipTextR, ShipTextG, ShipTextB, ShipLineHas, ShipLineR, ShipLineG, ShipLineB);
-            _totalCounter.transform.localPosition = new Vector3(_base.x + OffsetX, _base.y + OffsetY, _base.z);
+            Util.Place(_totalCounter, _base, OffsetX, OffsetY);
             _shownUntil = now + ShipLootCruiser.config.DisplayTime.Value;
             Show(true);
         }
