@@ -11,7 +11,6 @@ using Xunit;
 
 namespace UltimateScanner.Tests
 {
-    [Collection("static state")]
     public class ColourTests
     {
         private static HostProcess Game(string mode)

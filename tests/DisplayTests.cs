@@ -5,7 +5,6 @@ using Xunit;
 
 namespace UltimateScanner.Tests
 {
-    [Collection("static state")]
     public class DisplayTests
     {
         [Fact]

@@ -34,13 +34,11 @@ namespace BepInEx
     {
         public BepInPlugin Metadata { get; internal set; }
         public BaseUnityPlugin Instance { get; internal set; }
-        public string Location { get; internal set; }
         internal Type Type;
     }
 
     public static class Paths
     {
-        public static string GameRootPath { get; internal set; }
         public static string PluginPath { get; internal set; }
         public static string ConfigPath { get; internal set; }
     }
@@ -65,19 +63,17 @@ namespace BepInEx.Bootstrap
     public static class Chainloader
     {
         public static Dictionary<string, PluginInfo> PluginInfos { get; } = new Dictionary<string, PluginInfo>();
-        public static GameObject ManagerObject { get; private set; }
         private static readonly ManualLogSource Log = new ManualLogSource("BepInEx");
 
         // Stand-in only: the whole start of the loader for <game folder>/BepInEx. Plug-ins that
         // another one names in a BepInDependency are added first.
         public static void Start(string gameRoot)
         {
-            Paths.GameRootPath = gameRoot;
             Paths.PluginPath = Path.Combine(gameRoot, "BepInEx", "plugins");
             Paths.ConfigPath = Path.Combine(gameRoot, "BepInEx", "config");
             Directory.CreateDirectory(Paths.PluginPath);
             Directory.CreateDirectory(Paths.ConfigPath);
-            ManagerObject = new GameObject("BepInEx_Manager");
+            GameObject manager = new GameObject("BepInEx_Manager");
 
             List<PluginInfo> found = new List<PluginInfo>();
             foreach (string dll in Directory.GetFiles(Paths.PluginPath, "*.dll", SearchOption.AllDirectories).OrderBy(f => f, StringComparer.Ordinal))
@@ -88,7 +84,7 @@ namespace BepInEx.Bootstrap
                     {
                         BepInPlugin meta = t.GetCustomAttribute<BepInPlugin>();
                         if (meta == null || !typeof(BaseUnityPlugin).IsAssignableFrom(t) || t.IsAbstract) continue;
-                        PluginInfo info = new PluginInfo { Metadata = meta, Location = dll, Type = t };
+                        PluginInfo info = new PluginInfo { Metadata = meta, Type = t };
                         found.Add(info);
                         PluginInfos[meta.GUID] = info;
                     }
@@ -102,7 +98,7 @@ namespace BepInEx.Bootstrap
             foreach (PluginInfo info in ordered)
             {
                 Log.LogInfo("Loading [" + info.Metadata.Name + " " + info.Metadata.Version + "]");
-                try { info.Instance = (BaseUnityPlugin)ManagerObject.AddComponent(info.Type); }
+                try { info.Instance = (BaseUnityPlugin)manager.AddComponent(info.Type); }
                 catch (Exception e) { Log.LogError("Error loading [" + info.Metadata.Name + "]: " + (e.InnerException ?? e)); }
             }
             Log.LogMessage("Chainloader startup complete");
@@ -130,7 +126,6 @@ namespace BepInEx.Logging
         public void LogMessage(object data) { Write("Message", data); }
         public void LogWarning(object data) { Write("Warning", data); }
         public void LogError(object data) { Write("Error", data); }
-        public void LogDebug(object data) { Write("Debug", data); }
 
         private void Write(string level, object data)
         {

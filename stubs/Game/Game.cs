@@ -120,14 +120,13 @@ public class GrabbableObject : MonoBehaviour
     public bool isInShipRoom;
     public bool isInFactory;
     public bool deactivated;
-    public bool isHeld;
     public int scrapValue;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void GrabItem() { isHeld = true; }
+    public void GrabItem() { }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void DiscardItem() { isHeld = false; }
+    public void DiscardItem() { }
 }
 
 // A player's body.

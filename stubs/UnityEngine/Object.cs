@@ -206,7 +206,7 @@ namespace UnityEngine
     }
 
     // Position only: no rotation or scale.
-    public class Transform : Component, IEnumerable
+    public class Transform : Component
     {
         internal readonly List<Transform> Children = new List<Transform>();
         private Transform _parent;
@@ -218,9 +218,6 @@ namespace UnityEngine
             set { localPosition = _parent == null ? value : value - _parent.position; }
         }
         public Transform parent { get { return _parent; } set { SetParent(value, true); } }
-        public int childCount { get { return Children.Count; } }
-        public Transform GetChild(int index) { return Children[index]; }
-        public IEnumerator GetEnumerator() { return Children.ToArray().GetEnumerator(); }
 
         public void SetParent(Transform p) { SetParent(p, true); }
         public void SetParent(Transform p, bool worldPositionStays)
