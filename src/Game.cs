@@ -119,8 +119,9 @@ namespace UltimateScan
             if (o == null) { return true; }
             UnityEngine.Object u = o as UnityEngine.Object;
             // Unity's == reports a destroyed object as equal to null even though the reference is
-            // not null. Non-Unity objects count as dead only when null.
-            return u != null && u == null;
+            // not null, so the reference itself is checked as an object. Non-Unity objects count
+            // as dead only when null.
+            return (object)u != null && u == null;
         }
 
         // `args` are the arguments you actually have; declared parameters you leave off are

@@ -87,6 +87,19 @@ namespace UltimateScanner.Tests
                 inside = true;
                 Assert.False(CruiserWatch.Poll(3.6));
                 Assert.Equal(0, CruiserWatch.Count);
+
+                // Without the probe: a destroyed Cruiser is let go and the new one found.
+                CruiserWatch.Probe = null;
+                CruiserWatch.Clear();
+                GameObject old = new GameObject("Old cruiser");
+                old.AddComponent<VehicleController>();
+                CruiserWatch.Add(item, 10);
+                UnityEngine.Object.Destroy(old);
+                GameObject next = new GameObject("New cruiser");
+                next.AddComponent<VehicleController>();
+                item.transform.SetParent(next.transform, false);
+                Assert.True(CruiserWatch.Poll(11.5));
+                UnityEngine.Object.Destroy(next);
             }
             finally { CruiserWatch.Probe = null; CruiserWatch.Clear(); }
         }
