@@ -493,12 +493,12 @@ internal static class AutoScan
 
     private static void OnLanding()
     {
-        OnLandingForTests();
+        ArmDayStart();
     }
 
     /// <summary>Arms a day start scan and records the baseline; the settle delay
     /// is observed through timestamps so a slow frame rate can't eat it.</summary>
-    public static void OnLandingForTests()
+    public static void ArmDayStart()
     {
         // Seeds both the 10 s orbit grace in Update and the day start delay.
         _hookAt = Now();
@@ -657,8 +657,8 @@ internal static class AutoScan
         bool cruising = host ? CruiserOn : (SessionCruiser ?? false);
         if (!scanning && !cruising) return;
 
-        float m, days;
-        if (!Game.DayMinutes(out m, out days))
+        float elapsed, clock;
+        if (!Game.DayMinutes(out elapsed, out clock))
         {
             if (!_clockWarned && Warn != null) { _clockWarned = true;
                 Warn("The in-game clock could not be read: scheduled scans are off."); }
@@ -666,7 +666,7 @@ internal static class AutoScan
         }
 
         // A first reading, or the clock going backwards on a new day, only resets the reference.
-        if (_lastElapsed < 0 || m < _lastElapsed) { _lastElapsed = m; return; }
+        if (_lastElapsed < 0 || elapsed < _lastElapsed) { _lastElapsed = elapsed; return; }
         string interval = IntervalScan ?? string.Empty;
         string cruiserInterval = CruiserIntervalScan ?? string.Empty;
         // Reparsed only when the config text changes; invalid tokens are dropped silently.
@@ -683,15 +683,15 @@ internal static class AutoScan
         float prev = _lastElapsed;
         // Advanced before counting, so a failure while posting doesn't refire the same point next
         // frame.
-        _lastElapsed = m;
-        if (scanning && Crossed(Times, Steps, prev, m) > 0)
+        _lastElapsed = elapsed;
+        if (scanning && Crossed(Times, Steps, prev, elapsed) > 0)
         {
             var t = Count();
             Post(ScanText(ScanFormat, t.InAmt, t.OutAmt, t.InVal, t.OutVal));
         }
         int cv, mv, cc, mc;
         // When Cruiser numbers are unavailable, a scheduled Cruiser report is skipped silently.
-        if (cruising && Crossed(CTimes, CSteps, prev, m) > 0
+        if (cruising && Crossed(CTimes, CSteps, prev, elapsed) > 0
             && CruiserNumbers(out cv, out mv, out cc, out mc))
             Post(CruiserText(CruiserFormat, cv, mv, cc, mc));
     }

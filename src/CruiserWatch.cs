@@ -62,8 +62,8 @@ namespace UltimateScan
                 // An expired item is removed before it is checked, so a move after its deadline is
                 // never reported.
                 if (Rf.Dead(w.C) || now > w.Until) { Items.RemoveAt(i); continue; }
-                bool now_in = InCruiser(w.C, now);
-                if (now_in != w.Last) { w.Last = now_in; changed = true; }
+                bool nowIn = InCruiser(w.C, now);
+                if (nowIn != w.Last) { w.Last = nowIn; changed = true; }
             }
             return changed;
         }

@@ -1343,8 +1343,8 @@ public UltimateScanPlugin()
             try
             {
                 FieldInfo f = host.GetField("_totalCounter", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static);
-                object tmp = f.GetValue(null);
-                return "[counter activeSelf=" + Rf.Get(tmp, "activeSelf") + ", activeInHierarchy=" + Rf.Get(tmp, "activeInHierarchy") + "]";
+                object counter = f.GetValue(null);
+                return "[counter activeSelf=" + Rf.Get(counter, "activeSelf") + ", activeInHierarchy=" + Rf.Get(counter, "activeInHierarchy") + "]";
             }
             catch (Exception) { return string.Empty; }
         }

@@ -317,13 +317,13 @@ public static class UltimateStyle
         {
             // The game type is found by name at run time, and the method returns false if it is
             // not loaded.
-            Type soraT = Type.GetType("StartOfRound, Assembly-CSharp");
-            if (soraT == null) return false;
+            Type roundType = Type.GetType("StartOfRound, Assembly-CSharp");
+            if (roundType == null) return false;
 
-            object sora = Get(null, soraT, "Instance");
-            if (sora == null) return false;
+            object round = Get(null, roundType, "Instance");
+            if (round == null) return false;
 
-            object level = Get(sora, soraT, "currentLevel");
+            object level = Get(round, roundType, "currentLevel");
             if (level == null) return false;
 
             object planet = Get(level, level.GetType(), "PlanetName");
