@@ -214,7 +214,7 @@ internal static class AutoScan
                 {
                     // Only teleports flagged as building entrances count; others are skipped.
                     if (!Rf.Bool(t, "isEntranceToBuilding", false)) continue;
-                    var ep = Rf.Get(t, "exitPoint") as UnityEngine.Transform;
+                    var ep = Rf.Get(t, "exitPoint") as Transform;
                     if (ep == null) continue;
                     sum += ep.position.y; count++;
                 }
@@ -456,7 +456,7 @@ internal static class AutoScan
         }
     }
 
-    public static System.Reflection.Assembly CruiserAsm;
+    public static Assembly CruiserAsm;
     public static Action<string> Info;
     public static Action<string> Warn;
 
@@ -516,7 +516,7 @@ internal static class AutoScan
     /// <summary>Runs at most once per rendered frame.</summary>
     public static void Update()
     {
-        int frame = UnityEngine.Time.frameCount;
+        int frame = Time.frameCount;
         // Several callers may invoke this in one frame; only the first does any work.
         if (frame == _lastFrame) return;
         _lastFrame = frame;

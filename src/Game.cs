@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Reflection;
 using UnityEngine;
 
@@ -9,9 +10,9 @@ namespace UltimateScan
     {
         private const BindingFlags All = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static | BindingFlags.FlattenHierarchy;
 
-        private static readonly System.Collections.Generic.Dictionary<string, Type> _types = new System.Collections.Generic.Dictionary<string, Type>();
-        private static readonly System.Collections.Generic.Dictionary<Type, System.Collections.Generic.Dictionary<string, MemberInfo>> _members =
-            new System.Collections.Generic.Dictionary<Type, System.Collections.Generic.Dictionary<string, MemberInfo>>();
+        private static readonly Dictionary<string, Type> _types = new Dictionary<string, Type>();
+        private static readonly Dictionary<Type, Dictionary<string, MemberInfo>> _members =
+            new Dictionary<Type, Dictionary<string, MemberInfo>>();
 
         public static Type T(string name)
         {
@@ -29,10 +30,10 @@ namespace UltimateScan
         // Fields and properties on this exact type, and on its base classes too, ignoring case.
         private static MemberInfo Find(Type t, string name)
         {
-            System.Collections.Generic.Dictionary<string, MemberInfo> cache;
+            Dictionary<string, MemberInfo> cache;
             if (!_members.TryGetValue(t, out cache))
             {
-                cache = new System.Collections.Generic.Dictionary<string, MemberInfo>();
+                cache = new Dictionary<string, MemberInfo>();
                 _members[t] = cache;
             }
             MemberInfo m;
@@ -43,7 +44,7 @@ namespace UltimateScan
             // over one on a base class.
             for (Type s = t; s != null && m == null; s = s.BaseType)
             {
-                m = (MemberInfo)s.GetField(name, All | BindingFlags.IgnoreCase);
+                m = s.GetField(name, All | BindingFlags.IgnoreCase);
                 if (m == null) { m = s.GetProperty(name, All | BindingFlags.IgnoreCase); }
             }
             cache[name] = m;

@@ -233,7 +233,7 @@ public UltimateScanPlugin()
         }
         // ---------------------------------------------------------------- configuration
 
-        private BepInEx.Configuration.ConfigEntry<T> Watch<T>(BepInEx.Configuration.ConfigEntry<T> e)
+        private ConfigEntry<T> Watch<T>(ConfigEntry<T> e)
         {
             Subscribe(e);
             return e;
@@ -601,9 +601,9 @@ public UltimateScanPlugin()
         // copy disabled: running both would patch the same game methods twice.
         private bool SwitchOffOriginal(string display, string guid)
         {
-            BepInEx.PluginInfo info;
+            PluginInfo info;
             // Not installed: nothing to switch off, so the embedded copy may load.
-            if (!BepInEx.Bootstrap.Chainloader.PluginInfos.TryGetValue(guid, out info)) return true;
+            if (!Chainloader.PluginInfos.TryGetValue(guid, out info)) return true;
             try
             {
                 if (string.IsNullOrEmpty(guid)) return false;
@@ -653,7 +653,7 @@ public UltimateScanPlugin()
                 PropertyInfo pSave = typeof(ConfigFile).GetProperty("SaveOnConfigSet");
                 if (pSave != null) pSave.SetValue(_hiddenConfig, false, null);
             }
-            shim.GetField("Shared").SetValue(null, (ConfigFile)Config);
+            shim.GetField("Shared").SetValue(null, Config);
             shim.GetField("Hidden").SetValue(null, _hiddenConfig);
         }
         /// <summary>
@@ -1863,12 +1863,12 @@ public UltimateScanPlugin()
                 MethodInfo getAll = hType.GetMethod("GetAllPatchedMethods", BindingFlags.Public | BindingFlags.Static);
                 MethodInfo getInfo = hType.GetMethod("GetPatchInfo", BindingFlags.Public | BindingFlags.Static);
                 Dictionary<string, List<string>> byOwner = new Dictionary<string, List<string>>();
-                foreach (object o in (System.Collections.IEnumerable)getAll.Invoke(null, null))
+                foreach (object o in (IEnumerable)getAll.Invoke(null, null))
                 {
                     MethodBase m = (MethodBase)o;
                     object info = getInfo.Invoke(null, new object[] { m });
                     if (info == null) continue;
-                    System.Collections.IEnumerable owners = info.GetType().GetProperty("Owners").GetValue(info, null) as System.Collections.IEnumerable;
+                    IEnumerable owners = info.GetType().GetProperty("Owners").GetValue(info, null) as IEnumerable;
                     if (owners == null) continue;
                     foreach (object o2 in owners)
                     {
