@@ -19,7 +19,7 @@ internal static class AutoScan
     /// </summary>
     public static bool ChatAutoScan;
     public static bool AutoCruiserScan;
-    public static string FinalFormat = "<nobr>Collected: {collectedamount}/{totalamount}</nobr> <nobr>Value: {collectedvalue}/{totalvalue}</nobr>";
+    public static string FinalFormat = DefaultFinalFormat;
     public static bool FinalScanSetting = true;
     public static string IntervalScan = string.Empty;
     public static string CruiserIntervalScan = string.Empty;

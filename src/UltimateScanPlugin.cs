@@ -176,9 +176,6 @@ namespace UltimateScan
         /// System.Threading.Timer with no live reference can be collected and stop firing.
         /// </summary>
         private Timer _debounce;
-public UltimateScanPlugin()
-        {
-        }
         private readonly List<ColorPair> _pairs = new List<ColorPair>();
 
         // one line each in the config
@@ -188,7 +185,7 @@ public UltimateScanPlugin()
             // Each pair keeps its own ColorCfg objects. Reconfigure parses into these same
             // instances, so the fields handed out below stay current without rebinding.
             ColorPair p = new ColorPair { Section = section, Key = key, OldLineKey = oldLineKey };
-            p.Entry = Config.Bind(section, key, "#00F2E6, #00F2E6", PairHelp);
+            p.Entry = Config.Bind(section, key, Default + ", " + Default, PairHelp);
             // Without this subscription, edits to the colour line in the config manager would not
             // trigger Reconfigure.
             Subscribe(p.Entry);
@@ -319,7 +316,7 @@ public UltimateScanPlugin()
             _cruiserChat = Watch(Config.Bind(SecAuto, "AutoCruiserScan", false, "Send the Cruiser counter to everyone's chat on the Cruiser Interval Scan schedule."));
             _finalScan = Watch(Config.Bind(SecAuto, "FinalScan", true, "Send the final stats to chat when the ship starts leaving (lever or autopilot). /finalscan turns it off or on for one game only."));
             _finalFormat = Watch(Config.Bind(SecAuto, "FinalScan Format",
-                "<nobr>Collected: {collectedamount}/{totalamount}</nobr> <nobr>Value: {collectedvalue}/{totalvalue}</nobr>",
+                AutoScan.DefaultFinalFormat,
                 "Final stats message, only loot of this moon. Collected = put in the ship today (and in a Cruiser magneted to it). <nobr> keeps a part on one line."));
             _cruiserInterval = Watch(Config.Bind(SecAuto, "Cruiser Interval Scan", "1",
                                                  "Same as Interval Scan, for the Cruiser scan. 1 = every hour."));
@@ -1073,10 +1070,8 @@ public UltimateScanPlugin()
             x = 0f; y = 0f;
             if (string.IsNullOrEmpty(text)) return;
             string[] p = text.Replace("(", string.Empty).Replace(")", string.Empty).Replace(";", ",").Split(',');
-            float xv = 0f, yv = 0f;
-            if (p.Length >= 1) float.TryParse(p[0].Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out xv);
-            if (p.Length >= 2) float.TryParse(p[1].Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out yv);
-            x = xv; y = yv;
+            if (p.Length >= 1) float.TryParse(p[0].Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out x);
+            if (p.Length >= 2) float.TryParse(p[1].Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out y);
         }
 
         // ------------------------------------------------------ shared settings toggles
