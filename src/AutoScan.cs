@@ -61,7 +61,7 @@ internal static class AutoScan
         public int InAmt, OutAmt, InVal, OutVal;
     }
 
-    /// <summary>Per-player overrides from the ! commands; EndSession clears them.</summary>
+    /// <summary>Per-player overrides from the / commands; EndSession clears them.</summary>
     public static bool? SessionScan;
     public static bool? SessionCruiser;
     public static bool? SessionFinal;
@@ -354,7 +354,7 @@ internal static class AutoScan
         catch (Exception) { }
     }
 
-    /// <summary>Runs a ! chat command ("scan" or "cruiser"); returns an error to
+    /// <summary>Runs a / chat command ("scan" or "cruiser"); returns an error to
     /// show the player, or null when the report was sent.</summary>
     public static string RunCommand(string cmd)
     {

@@ -3,7 +3,7 @@ using System;
 namespace UltimateScan;
 
 /// <summary>
-/// Player chat commands (! prefix in the game's own chat), registered through
+/// Player chat commands (/ prefix in the game's own chat), registered through
 /// ChatCommandAPI.
 /// </summary>
 internal static class ChatCmds

@@ -1166,11 +1166,11 @@ namespace UltimateScan
         {
             // Each comparison must come before the assignment below it. A per-game override
             // (Session*) is dropped only when the config value really changed, so a /finalscan or
-            // /scan -c toggle survives unrelated setting edits.
+            // /autoscan -c toggle survives unrelated setting edits.
             if (AutoScan.FinalScanSetting != _finalScan.Value) AutoScan.SessionFinal = null;
             AutoScan.FinalScanSetting = _finalScan.Value;
             AutoScan.FinalFormat = _finalFormat.Value;
-            if (AutoScan.AutoCruiserScan != _cruiserChat.Value) AutoScan.SessionCruiser = null;  // config change wins over a /scan -c for this game
+            if (AutoScan.AutoCruiserScan != _cruiserChat.Value) AutoScan.SessionCruiser = null;  // config change wins over an /autoscan -c for this game
             if (AutoScan.ChatAutoScan != _chatScan.Value) AutoScan.SessionScan = null;
             AutoScan.ChatAutoScan = _chatScan.Value;
             AutoScan.AutoCruiserScan = _cruiserChat.Value;
